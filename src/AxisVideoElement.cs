@@ -519,6 +519,7 @@ namespace LantaRia
             var dsh = directShowHandler;
             if (dsh != null)
                 dsh.Shutdown();
+            directShowHandler = null;
         }
 
         /// <summary>
