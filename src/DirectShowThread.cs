@@ -43,8 +43,8 @@ namespace LantaRia
 
         private static readonly ILog log = LogManager.GetLogger("LantaRia.DirectShowThread");
 
-        // The graph polls no clock of its own for the position; it is read this often while a
-        // graph is open.
+        // The position moves on while playing: the thread reads it from the graph this often
+        // while a graph is open.
         private static readonly TimeSpan statusInterval = TimeSpan.FromMilliseconds(100);
 
         private readonly PresentImageDelegate present;
