@@ -288,12 +288,7 @@ namespace LantaRia
             }
             set
             {
-                EnqueueGraph(g =>
-                {
-                    g.Position = value;
-                    lock (statusLock)
-                        position = g.Position;
-                });
+                EnqueueGraph(g => g.Position = value);
             }
         }
 
