@@ -311,12 +311,12 @@ namespace DirectShow
 
         private void StreamLive()
         {
-            var s = stream;
+            Stream s = null;
             GraphEventCode error;
             int value = 0;
             try
             {
-                if (s == null)
+                if (stream == null)
                     Connect();
                 s = stream;
                 var frame = format.ToBgr32(VideoFormat.ReadFrame(s, format));
