@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -558,7 +557,7 @@ namespace LantaRia
         /// <summary>
         /// Change update state of adapter timer, on the UI thread.
         /// </summary>
-        private void SetAdapterTimerState([MarshalAs(UnmanagedType.U1)] bool isEnabled)
+        private void SetAdapterTimerState(bool isEnabled)
         {
             // Invoke is synchronous, so the timer state is set before the DirectShow thread
             // continues.
@@ -593,7 +592,7 @@ namespace LantaRia
         /// <summary>
         /// Called when open succeeded to either setup the rendering surface or an error occured and the Exception is returned.
         /// </summary>
-        private Exception OpenSucceeded(int width, int height, [MarshalAs(UnmanagedType.U1)] bool isUsingSoftware)
+        private Exception OpenSucceeded(int width, int height, bool isUsingSoftware)
         {
             // Invoke is synchronous here because the caller needs the result: null on success, or
             // the exception that stopped the surface setup.
@@ -790,7 +789,6 @@ namespace LantaRia
         /// </summary>
         public bool HasVideo
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return directShowHandler != null; }
         }
 
@@ -799,7 +797,6 @@ namespace LantaRia
         /// </summary>
         public bool HasAudio
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 var dsh = directShowHandler;
@@ -847,12 +844,10 @@ namespace LantaRia
         /// </summary>
         public bool UseAxisDecoders
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return useAxisDecoders;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 useAxisDecoders = value;
@@ -867,12 +862,10 @@ namespace LantaRia
         /// </summary>
         public bool RenderAudio
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return renderAudio;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 renderAudio = value;
@@ -884,12 +877,10 @@ namespace LantaRia
         /// </summary>
         public bool ForceSoftwareRendering
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return forceSoftwareRendering;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 forceSoftwareRendering = value;
@@ -901,7 +892,6 @@ namespace LantaRia
         /// </summary>
         public bool IsUsingSoftwareRendering
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 var dsh = directShowHandler;
@@ -917,12 +907,10 @@ namespace LantaRia
         /// </summary>
         public bool AxisMpeg4Deblocking
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return mpeg4Deblocking;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 mpeg4Deblocking = value;
@@ -1023,7 +1011,6 @@ namespace LantaRia
         /// </summary>
         public bool IsMuted
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 var dsh = directShowHandler;
@@ -1034,7 +1021,6 @@ namespace LantaRia
                 // handler is created.
                 return isMuted;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 isMuted = value;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -31,13 +30,13 @@ namespace LantaRia
         /// <summary>
         /// Delegate type for turning the adapter timer on or off.
         /// </summary>
-        public delegate void SetAdapterTimerStateDelegate([MarshalAs(UnmanagedType.U1)] bool isEnabled);
+        public delegate void SetAdapterTimerStateDelegate(bool isEnabled);
 
         /// <summary>
         /// Delegate type for setting up the rendering surface; returns the exception that stopped
         /// it, or null.
         /// </summary>
-        public delegate Exception OpenSucceededDelegate(int width, int height, [MarshalAs(UnmanagedType.U1)] bool isUsingSoftware);
+        public delegate Exception OpenSucceededDelegate(int width, int height, bool isUsingSoftware);
 
         #region Fields
 
