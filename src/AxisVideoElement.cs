@@ -81,17 +81,17 @@ namespace LantaRia
         /// <summary>
         /// Raised just after the graph entered another state.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_StateChanged(object value0, GraphStateChangedEventArgs value1)
+        protected void raise_StateChanged(object sender, GraphStateChangedEventArgs args)
         {
             // Copy the delegate to a local first, so an unsubscribe between the null check and the
             // call cannot cause a null invocation.
             GraphStateChangedHandler h = this.StateChanged;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         /// <summary>
@@ -102,15 +102,15 @@ namespace LantaRia
         /// <summary>
         /// Raised when playback of current stream has ended.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_MediaEnded(object value0, EventArgs value1)
+        protected void raise_MediaEnded(object sender, EventArgs args)
         {
             EventHandler h = this.MediaEnded;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         /// <summary>
@@ -121,15 +121,15 @@ namespace LantaRia
         /// <summary>
         /// Raised when playback of current stream has been aborted due to an error.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_GraphError(object value0, GraphErrorArgs value1)
+        protected void raise_GraphError(object sender, GraphErrorArgs args)
         {
             GraphErrorHandler h = this.GraphError;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         /// <summary>
@@ -147,15 +147,15 @@ namespace LantaRia
         /// <summary>
         /// Raised when buffering state changed.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_BufferingChanged(object value0, BufferingChangedEventArgs value1)
+        protected void raise_BufferingChanged(object sender, BufferingChangedEventArgs args)
         {
             BufferingChangedHandler h = this.BufferingChanged;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         /// <summary>
@@ -166,15 +166,15 @@ namespace LantaRia
         /// <summary>
         /// Raised when quality changed.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_QualityChanged(object value0, EventArgs value1)
+        protected void raise_QualityChanged(object sender, EventArgs args)
         {
             EventHandler h = this.QualityChanged;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         /// <summary>
@@ -192,15 +192,15 @@ namespace LantaRia
         /// <summary>
         /// Raised when the requested stepping is completed.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_StepCompleted(object value0, GraphStepCompletedEventArgs value1)
+        protected void raise_StepCompleted(object sender, GraphStepCompletedEventArgs args)
         {
             GraphStepCompletedHandler h = this.StepCompleted;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         /// <summary>
@@ -213,15 +213,15 @@ namespace LantaRia
         /// Raised when there is failure in the playback, for example
         /// when FrontBufferAvailable is changed to false.
         /// </summary>
-        /// <param name="value0"></param>
-        /// <param name="value1"></param>
+        /// <param name="sender">Object that raises the event.</param>
+        /// <param name="args">The event data.</param>
         [SpecialName]
-        protected void raise_FailureOccured(object value0, EventArgs value1)
+        protected void raise_FailureOccured(object sender, EventArgs args)
         {
             EventHandler h = this.FailureOccured;
 
             if (h != null)
-                h(value0, value1);
+                h(sender, args);
         }
 
         #endregion
