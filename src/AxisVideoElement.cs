@@ -268,13 +268,11 @@ namespace LantaRia
                             break;
                         case GraphEventCode.BufferingChanged:
                             // Any nonzero param1 means buffering is active.
-                            var buffering = (param1 == 0) ? false : true;
-                            raise_BufferingChanged(this, new BufferingChangedEventArgs(buffering));
+                            raise_BufferingChanged(this, new BufferingChangedEventArgs(param1 != 0));
                             break;
                         case GraphEventCode.StepComplete:
                             // Any nonzero param1 is reported as true.
-                            var step = (param1 == 0) ? false : true;
-                            raise_StepCompleted(this, new GraphStepCompletedEventArgs(step));
+                            raise_StepCompleted(this, new GraphStepCompletedEventArgs(param1 != 0));
                             break;
                     }
                 }
@@ -712,7 +710,7 @@ namespace LantaRia
                 var p = PointToScreen(point);
                 // Software rendering is used when the tier is 0 or it is forced. For example, tier
                 // 2 and not forced gives hardware rendering, and tier 0 always gives software.
-                bool isUsingSoftware = (tier > 0 && !forceSoftwareRendering) ? false : true;
+                bool isUsingSoftware = tier <= 0 || forceSoftwareRendering;
 
                 return directShowHandler.BeginOpen(source, callback, userState, p, mpeg4Deblocking, h264QualityMode, isUsingSoftware, renderAudio);
             }
