@@ -277,7 +277,7 @@ namespace LantaRia
                     }
                 }
                 else
-                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, graphEventCallback, evCode, new object[] { param1, param2 });
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, graphEventCallback, evCode, param1, param2);
             }
             catch (Exception e)
             {
@@ -595,7 +595,7 @@ namespace LantaRia
             // Invoke is synchronous here because the caller needs the result: null on success, or
             // the exception that stopped the surface setup.
             if (!CheckAccess())
-                return (Exception)Dispatcher.Invoke(DispatcherPriority.Render, openSucceededCallback, width, new object[] { height, isUsingSoftware });
+                return (Exception)Dispatcher.Invoke(DispatcherPriority.Render, openSucceededCallback, width, height, isUsingSoftware);
 
             try
             {
