@@ -312,10 +312,8 @@ namespace LantaRia
                 {
                     // Waits at most 100 ms for the lock.
                     d3dImage.TryLock(TimeSpan.FromMilliseconds(100));
-                    var backBuffer = new IntPtr(presentFrame);
-                    d3dImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, backBuffer);
-                    var dirtyRegion = new Int32Rect(0, 0, d3dImage.PixelWidth, d3dImage.PixelHeight);
-                    d3dImage.AddDirtyRect(dirtyRegion);
+                    d3dImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, new IntPtr(presentFrame));
+                    d3dImage.AddDirtyRect(new Int32Rect(0, 0, d3dImage.PixelWidth, d3dImage.PixelHeight));
                     // A success re-enables exception logging.
                     exceptionCounter = 0;
                 }
@@ -384,8 +382,7 @@ namespace LantaRia
                     if (directShowHandler.HasNewSoftwareFrame)
                     {
                         softwareFrameBuffer.Lock();
-                        var backBuffer = softwareFrameBuffer.BackBuffer;
-                        directShowHandler.RetreiveBackBuffer(backBuffer);
+                        directShowHandler.RetreiveBackBuffer(softwareFrameBuffer.BackBuffer);
                         // The dirty region covers the full frame set up in OpenSucceeded.
                         softwareFrameBuffer.AddDirtyRect(softwareDirtyRegion);
                         softwareFrameBuffer.Unlock();
@@ -445,10 +442,9 @@ namespace LantaRia
         {
             try
             {
-                Point point = new Point(0, 0);
                 // PointToScreen throws InvalidOperationException when the element is not connected
                 // to a presentation source. That exception is caught below.
-                var p = PointToScreen(point);
+                var p = PointToScreen(new Point(0, 0));
                 // Copy to a local so the null check and the call use the same reference.
                 var dsh = directShowHandler;
                 if (dsh != null)
@@ -601,11 +597,10 @@ namespace LantaRia
             {
                 if (isUsingSoftware)
                 {
-                    var format = PixelFormats.Bgr32;
                     // Bgr32 uses 4 bytes per pixel, so a 640x480 frame needs 1,228,800 bytes. At
                     // 96 dpi, Width and Height in device-independent units equal the pixel size,
                     // which NaturalWidth and NaturalHeight rely on.
-                    softwareFrameBuffer = new WriteableBitmap(width, height, 96, 96, format, null);
+                    softwareFrameBuffer = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgr32, null);
                     softwareDirtyRegion = new Int32Rect(0, 0, width, height);
 
                     base.Source = softwareFrameBuffer;
@@ -682,8 +677,7 @@ namespace LantaRia
 
                 // The monitor is polled every 500 ms while the timer is enabled. Only
                 // SetAdapterTimerState enables it.
-                var interval = TimeSpan.FromMilliseconds(500);
-                adapterTimer.Interval = interval;
+                adapterTimer.Interval = TimeSpan.FromMilliseconds(500);
 
                 Loaded += HandleLoaded;
                 Unloaded += HandleUnloaded;
@@ -706,8 +700,7 @@ namespace LantaRia
 
             if (directShowHandler != null)
             {
-                Point point = new Point(0, 0);
-                var p = PointToScreen(point);
+                var p = PointToScreen(new Point(0, 0));
                 // Software rendering is used when the tier is 0 or it is forced. For example, tier
                 // 2 and not forced gives hardware rendering, and tier 0 always gives software.
                 bool isUsingSoftware = tier <= 0 || forceSoftwareRendering;
