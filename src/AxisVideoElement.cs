@@ -47,7 +47,7 @@ namespace LantaRia
         private static int tier;
 
         private int presentSurfacePtr;
-        private TimeSpan lastRenderImage;
+        private TimeSpan lastRenderingTime;
         private DispatcherTimer adapterTimer;
         private EventHandler renderHardwareHandler;
         private int exceptionCounter;
@@ -359,10 +359,10 @@ namespace LantaRia
             {
                 // CompositionTarget.Rendering can fire more than once for the same RenderingTime.
                 // This check keeps it to one back buffer update per composed frame.
-                if(lastRenderImage != args.RenderingTime)
+                if(lastRenderingTime != args.RenderingTime)
                 {
                     RenderHardwareImage();
-                    lastRenderImage = args.RenderingTime;
+                    lastRenderingTime = args.RenderingTime;
                 }
             }
         }
@@ -375,7 +375,7 @@ namespace LantaRia
             var args = (RenderingEventArgs)e;
             if (directShowHandler != null)
             {
-                if(lastRenderImage != args.RenderingTime)
+                if(lastRenderingTime != args.RenderingTime)
                 {
                     // Copy only when the decoder has a new frame, but still record the rendering
                     // time so the same pass is not repeated.
@@ -387,7 +387,7 @@ namespace LantaRia
                         softwareFrameBuffer.AddDirtyRect(softwareDirtyRegion);
                         softwareFrameBuffer.Unlock();
                     }
-                    lastRenderImage = args.RenderingTime;
+                    lastRenderingTime = args.RenderingTime;
                 }
             }
         }
