@@ -523,10 +523,10 @@ namespace LantaRia
         /// </summary>
         private void AddRenderingHook()
         {
-            var d = directShowHandler;
-            if (d != null)
+            var dsh = directShowHandler;
+            if (dsh != null)
             {
-                if (d.IsUsingSoftwareRendering)
+                if (dsh.IsUsingSoftwareRendering)
                     CompositionTarget.Rendering += renderSoftwareHandler;
                 else
                 {
