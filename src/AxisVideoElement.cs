@@ -46,7 +46,7 @@ namespace LantaRia
 
         private static int tier;
 
-        private int presentSurfacePtr;
+        private IntPtr presentSurfacePtr;
         private TimeSpan lastRenderingTime;
         private DispatcherTimer adapterTimer;
         private EventHandler renderHardwareHandler;
@@ -294,7 +294,7 @@ namespace LantaRia
             // Called from the DirectShow thread, so it only stores the pointer and does no WPF
             // work. The last surface stored wins, and the UI thread picks it up on its next
             // rendering pass.
-            Interlocked.Exchange(ref presentSurfacePtr, frame.ToInt32());
+            Interlocked.Exchange(ref presentSurfacePtr, frame);
         }
 
         /// <summary>
@@ -305,14 +305,14 @@ namespace LantaRia
             // Take the newest surface pointer and clear it in one atomic step. A frame is
             // presented at most once, and frames that PresentImage overwrote before this ran are
             // dropped. Zero means no frame is pending.
-            int presentFrame = Interlocked.Exchange(ref presentSurfacePtr, 0);
-            if (presentFrame != 0)
+            IntPtr presentFrame = Interlocked.Exchange(ref presentSurfacePtr, IntPtr.Zero);
+            if (presentFrame != IntPtr.Zero)
             {
                 try
                 {
                     // Waits at most 100 ms for the lock.
                     d3dImage.TryLock(TimeSpan.FromMilliseconds(100));
-                    d3dImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, new IntPtr(presentFrame));
+                    d3dImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, presentFrame);
                     d3dImage.AddDirtyRect(new Int32Rect(0, 0, d3dImage.PixelWidth, d3dImage.PixelHeight));
                     // A success re-enables exception logging.
                     exceptionCounter = 0;
@@ -418,7 +418,7 @@ namespace LantaRia
 
             // Clear any pending frame. The back buffer is only detached if a surface pointer was
             // still pending.
-            if (Interlocked.Exchange(ref presentSurfacePtr, 0) != 0)
+            if (Interlocked.Exchange(ref presentSurfacePtr, IntPtr.Zero) != IntPtr.Zero)
             {
                 try
                 {
@@ -492,7 +492,7 @@ namespace LantaRia
                 adapterTimer.Stop();
             }
 
-            if (Interlocked.Exchange(ref presentSurfacePtr, 0) != 0)
+            if (Interlocked.Exchange(ref presentSurfacePtr, IntPtr.Zero) != IntPtr.Zero)
             {
                 try
                 {
