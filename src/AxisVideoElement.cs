@@ -612,6 +612,8 @@ namespace LantaRia
                 // attach the handler again and render twice per frame.
                 RemoveRenderingHook();
                 AddRenderingHook();
+                adapterTimer.Tick -= AdapterTimerUpdate;
+                adapterTimer.Tick += AdapterTimerUpdate;
             }
             catch (Exception e)
             {
